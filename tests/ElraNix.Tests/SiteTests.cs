@@ -1,11 +1,13 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Text.Json;
+using System.Net.Sockets;
 using ElraNix.web.Controllers;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using SmtpStub;
 using Umbraco.Cms.Core;
 using Umbraco.Cms.Core.Models;
 using Umbraco.Cms.Core.Services;
@@ -14,24 +16,30 @@ using Xunit;
 
 namespace ElraNix.Tests;
 
-// The real site, booted once for all tests on a fresh SQLite file.
+// The site, booted once on a fresh SQLite file, with the mail server stand-in on a free port.
 public class Site : WebApplicationFactory<HomeController>
 {
-    public readonly string DataFolder = Directory.CreateTempSubdirectory("elranix").FullName;
+    public readonly string Folder = Directory.CreateTempSubdirectory("elranix").FullName;
+
+    public IConfiguration Config => Services.GetRequiredService<IConfiguration>();
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
-        builder.UseSetting("ConnectionStrings:umbracoDbDSN", $"Data Source={DataFolder}/Umbraco.sqlite.db;Cache=Shared;Foreign Keys=True;Pooling=True");
-        builder.UseSetting("Umbraco:CMS:Imaging:HMACSecretKey", Convert.ToBase64String(new byte[64]));
+        builder.UseSetting("ConnectionStrings:umbracoDbDSN", $"Data Source={Folder}/Umbraco.sqlite.db");
+        builder.UseSetting("Umbraco:CMS:Imaging:HMACSecretKey", "test");
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        builder.UseSetting("MailSettings:Port", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
+        listener.Stop();
     }
 
-    public override async ValueTask DisposeAsync()
+    protected override IHost CreateHost(IHostBuilder builder)
     {
-        await base.DisposeAsync();
-        Directory.Delete(DataFolder, true);
+        var host = base.CreateHost(builder);
+        var mail = host.Services.GetRequiredService<IConfiguration>().GetSection("MailSettings");
+        _ = new MailStub(mail["SenderEmail"]!, mail["Password"]!, Folder).Start(int.Parse(mail["Port"]!), default);
+        return host;
     }
-
-    public string Setting(string key) => Services.GetRequiredService<IConfiguration>()[key]!;
 }
 
 public class SiteTests(Site site) : IClassFixture<Site>
@@ -39,47 +47,73 @@ public class SiteTests(Site site) : IClassFixture<Site>
     [Fact]
     public async Task BackOfficeAdminLogsIn()
     {
-        var response = await site.CreateClient().PostAsJsonAsync("/umbraco/management/api/v1/security/back-office/login", new
-        {
-            username = site.Setting("Umbraco:CMS:Unattended:UnattendedUserEmail"),
-            password = site.Setting("Umbraco:CMS:Unattended:UnattendedUserPassword"),
-        });
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var admin = site.Config.GetSection("Umbraco:CMS:Unattended");
+        (await site.CreateClient().PostAsJsonAsync("/umbraco/management/api/v1/security/back-office/login",
+            new { username = admin["UnattendedUserEmail"], password = admin["UnattendedUserPassword"] })).EnsureSuccessStatusCode();
     }
 
     [Fact]
     public async Task PublishedPageRendersThroughItsTemplateAndInDeliveryApi()
     {
         var services = site.Services;
-        var template = (await services.GetRequiredService<ITemplateService>().CreateAsync(
-            "Page", "page", "@inherits Umbraco.Cms.Web.Common.Views.UmbracoViewPage\n<h1>Rendered @Model.Name</h1>",
-            Constants.Security.SuperUserKey)).Result;
-        var contentType = new ContentType(services.GetRequiredService<IShortStringHelper>(), -1)
-        {
-            Alias = "page", Name = "Page", AllowedAsRoot = true, AllowedTemplates = [template],
-        };
-        contentType.SetDefaultTemplate(template);
-        await services.GetRequiredService<IContentTypeService>().CreateAsync(contentType, Constants.Security.SuperUserKey);
-        var contentService = services.GetRequiredService<IContentService>();
-        var page = contentService.Create("Home page", -1, "page");
-        contentService.Save(page);
-        contentService.Publish(page, ["*"]);
+        var template = (await services.GetRequiredService<ITemplateService>().CreateAsync("Page", "page",
+            "@inherits Umbraco.Cms.Web.Common.Views.UmbracoViewPage\n<h1>Rendered @Model.Name</h1>", Constants.Security.SuperUserKey)).Result;
+        var page = new ContentType(services.GetRequiredService<IShortStringHelper>(), -1) { Alias = "page", Name = "Page" };
+        page.SetDefaultTemplate(template);
+        await services.GetRequiredService<IContentTypeService>().CreateAsync(page, Constants.Security.SuperUserKey);
+        var content = services.GetRequiredService<IContentService>();
+        var home = content.Create("Home page", -1, "page");
+        content.Save(home);
+        content.Publish(home, ["*"]);
 
         var client = site.CreateClient();
         Assert.Contains("<h1>Rendered Home page</h1>", await client.GetStringAsync("/"));
+        // The Delivery API's index is first built a minute after the first request.
         var delivered = "";
         for (var i = 0; i < 600 && !delivered.Contains("Home page"); i++, await Task.Delay(200))
-        {
             delivered = await client.GetStringAsync("/umbraco/delivery/api/v2/content");
-        }
         Assert.Contains("\"name\":\"Home page\"", delivered);
     }
 
     [Fact]
     public async Task IndexShowsItsPage()
     {
-        var response = await site.CreateClient().GetAsync("/api/sessions/Index");
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        Assert.Contains("<h1>ElraNix</h1>", await response.Content.ReadAsStringAsync());
+        Assert.Contains("<h1>ElraNix</h1>", await site.CreateClient().GetStringAsync("/api/sessions/Index"));
+    }
+
+    private async Task<(string, MimeKit.MimeMessage[])> Post(string action, string quantity = "0")
+    {
+        var answer = await site.CreateClient().PostAsync("/api/sessions/" + action, new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["full_name"] = "A & <B>", ["email"] = "e", ["phone"] = "p", ["service"] = "s", ["quantity"] = quantity, ["load"] = "l_x", ["message"] = "m",
+        }));
+        var mails = Directory.GetFiles(site.Folder, "*.eml");
+        var read = mails.Select(f => MimeKit.MimeMessage.Load(f)).ToArray();
+        Array.ForEach(mails, System.IO.File.Delete);
+        return (await answer.Content.ReadAsStringAsync(), read);
+    }
+
+    [Theory]
+    [InlineData("RequestAQuote", "3", "Request A Quote", "<p>Service: s</p><p>Quantity: 3</p>")]
+    [InlineData("RequestAQuote", "0", "Request A Quote", "<p>Service: s</p><p>Loads: l x</p>")]
+    [InlineData("CallMe", "3", "Call Me", "")]
+    public async Task FormIsEmailed(string action, string quantity, string subject, string fields)
+    {
+        var (answer, mails) = await Post(action, quantity);
+        Assert.Contains("Email sent successfully", answer);
+        var mail = Assert.Single(mails);
+        Assert.Equal($"{site.Config["MailSettings:SenderEmail"]} {site.Config["MailSettings:ReceiverEmail"]} {subject}", $"{mail.From} {mail.To} {mail.Subject}");
+        Assert.Equal($"<p>Client Name: A &amp; &lt;B&gt;</p><p>Email Address: e </p><p>Phone number: p</p>{fields}<p>Message: m</p>", mail.HtmlBody.TrimEnd());
+    }
+
+    [Fact]
+    public async Task RefusedLoginAnswersTheSmtpException()
+    {
+        var password = site.Config["MailSettings:Password"];
+        site.Config["MailSettings:Password"] = "wrong";
+        var (answer, mails) = await Post("CallMe");
+        site.Config["MailSettings:Password"] = password;
+        Assert.Contains("System.Net.Mail.SmtpException", answer);
+        Assert.Empty(mails);
     }
 }

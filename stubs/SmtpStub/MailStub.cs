@@ -1,0 +1,31 @@
+// Stand-in for the site's mail server (see README): STARTTLS by localhost.pem, one login, messages saved.
+using System.Buffers;
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
+using SmtpServer;
+using SmtpServer.Authentication;
+using SmtpServer.Protocol;
+using SmtpServer.Storage;
+
+namespace SmtpStub;
+
+public class MailStub(string user, string password, string folder) : MessageStore
+{
+    public Task Start(int port, CancellationToken stop)
+    {
+        var services = new SmtpServer.ComponentModel.ServiceProvider();
+        services.Add(this);
+        services.Add(new DelegatingUserAuthenticator((u, p) => u == user && p == password));
+        return new SmtpServer.SmtpServer(new SmtpServerOptionsBuilder().Endpoint(e => e.Endpoint(new IPEndPoint(IPAddress.Loopback, port))
+            .Certificate(X509Certificate2.CreateFromPemFile(AppContext.BaseDirectory + "localhost.pem")).AuthenticationRequired()).Build(), services).StartAsync(stop);
+    }
+
+    public override async Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction,
+        ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
+    {
+        var path = Path.Combine(Directory.CreateDirectory(folder).FullName, $"{Guid.NewGuid()}.eml");
+        await File.WriteAllBytesAsync(path, buffer.ToArray(), cancellationToken);
+        Console.WriteLine(path);
+        return SmtpResponse.Ok;
+    }
+}
