@@ -1,13 +1,16 @@
 // Stand-in for the site's mail server (see README): STARTTLS by localhost.pem, one login, messages saved.
+// Run from the repository root, it serves the site's MailSettings.
 using System.Buffers;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.Json.Nodes;
 using SmtpServer;
 using SmtpServer.Authentication;
 using SmtpServer.Protocol;
 using SmtpServer.Storage;
 
-namespace SmtpStub;
+var mail = JsonNode.Parse(File.ReadAllText("src/appsettings.json"))!["MailSettings"]!;
+await new MailStub((string)mail["SenderEmail"]!, (string)mail["Password"]!, "stubs/SmtpStub/mail").Start((int)mail["Port"]!, default);
 
 public class MailStub(string user, string password, string folder) : MessageStore
 {
@@ -23,7 +26,7 @@ public class MailStub(string user, string password, string folder) : MessageStor
     public override async Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction,
         ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
     {
-        var path = Path.Combine(Directory.CreateDirectory(folder).FullName, $"{Guid.NewGuid()}.eml");
+        var path = $"{Directory.CreateDirectory(folder).FullName}/{Guid.NewGuid()}.eml";
         await File.WriteAllBytesAsync(path, buffer.ToArray(), cancellationToken);
         Console.WriteLine(path);
         return SmtpResponse.Ok;

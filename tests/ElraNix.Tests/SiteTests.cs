@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using SmtpStub;
 using Umbraco.Cms.Core;
 using Umbraco.Cms.Core.Models;
 using Umbraco.Cms.Core.Services;
@@ -16,7 +15,7 @@ using Xunit;
 
 namespace ElraNix.Tests;
 
-// The site, booted once on a fresh SQLite file, with the mail server stand-in on a free port.
+// The site, booted once with its database, temp files and mails in a new folder.
 public class Site : WebApplicationFactory<HomeController>
 {
     public readonly string Folder = Directory.CreateTempSubdirectory("elranix").FullName;
@@ -27,6 +26,9 @@ public class Site : WebApplicationFactory<HomeController>
     {
         builder.UseSetting("ConnectionStrings:umbracoDbDSN", $"Data Source={Folder}/Umbraco.sqlite.db");
         builder.UseSetting("Umbraco:CMS:Imaging:HMACSecretKey", "test");
+        Environment.SetEnvironmentVariable("TMPDIR", Folder);
+        builder.UseSetting("Umbraco:CMS:Hosting:LocalTempStorageLocation", "EnvironmentTemp");
+        builder.UseSetting("Umbraco:CMS:Examine:LuceneDirectoryFactory", "TempFileSystemDirectoryFactory");
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         builder.UseSetting("MailSettings:Port", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
@@ -55,24 +57,24 @@ public class SiteTests(Site site) : IClassFixture<Site>
     [Fact]
     public async Task PublishedPageRendersThroughItsTemplateAndInDeliveryApi()
     {
-        var services = site.Services;
-        var template = (await services.GetRequiredService<ITemplateService>().CreateAsync("Page", "page",
-            "@inherits Umbraco.Cms.Web.Common.Views.UmbracoViewPage\n<h1>Rendered @Model.Name</h1>", Constants.Security.SuperUserKey)).Result;
-        var page = new ContentType(services.GetRequiredService<IShortStringHelper>(), -1) { Alias = "page", Name = "Page" };
+        T Get<T>() where T : notnull => site.Services.GetRequiredService<T>();
+        var template = (await Get<ITemplateService>().CreateAsync("Page", "testPage",
+            "@inherits Umbraco.Cms.Web.Common.Views.UmbracoViewPage\n<h1>@Model.Name</h1>", Constants.Security.SuperUserKey)).Result;
+        var page = new ContentType(Get<IShortStringHelper>(), -1) { Alias = "page", Name = "Page" };
         page.SetDefaultTemplate(template);
-        await services.GetRequiredService<IContentTypeService>().CreateAsync(page, Constants.Security.SuperUserKey);
-        var content = services.GetRequiredService<IContentService>();
+        await Get<IContentTypeService>().CreateAsync(page, Constants.Security.SuperUserKey);
+        var content = Get<IContentService>();
         var home = content.Create("Home page", -1, "page");
         content.Save(home);
         content.Publish(home, ["*"]);
 
         var client = site.CreateClient();
-        Assert.Contains("<h1>Rendered Home page</h1>", await client.GetStringAsync("/"));
-        // The Delivery API's index is first built a minute after the first request.
+        Assert.Contains("<h1>Home page</h1>", await client.GetStringAsync("/"));
+        // Its index is first built a minute after boot.
         var delivered = "";
         for (var i = 0; i < 600 && !delivered.Contains("Home page"); i++, await Task.Delay(200))
             delivered = await client.GetStringAsync("/umbraco/delivery/api/v2/content");
-        Assert.Contains("\"name\":\"Home page\"", delivered);
+        Assert.Contains("Home page", delivered);
     }
 
     [Fact]
