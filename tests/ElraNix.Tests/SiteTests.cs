@@ -70,7 +70,7 @@ public class SiteTests(Site site) : IClassFixture<Site>
 
         var client = site.CreateClient();
         Assert.Contains("<h1>Home page</h1>", await client.GetStringAsync("/"));
-        // Its index is first built a minute after boot.
+        // The Delivery API index is first built a minute after boot.
         var delivered = "";
         for (var i = 0; i < 600 && !delivered.Contains("Home page"); i++, await Task.Delay(200))
             delivered = await client.GetStringAsync("/umbraco/delivery/api/v2/content");
