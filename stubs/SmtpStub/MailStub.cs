@@ -28,7 +28,6 @@ public class MailStub(string user, string password, string folder) : MessageStor
     {
         var path = $"{Directory.CreateDirectory(folder).FullName}/{Guid.NewGuid()}.eml";
         await File.WriteAllBytesAsync(path, buffer.ToArray(), cancellationToken);
-        Console.WriteLine(path);
         return SmtpResponse.Ok;
     }
 }
