@@ -70,7 +70,7 @@ public class SiteTests(Site site) : IClassFixture<Site>
 
         var client = site.CreateClient();
         Assert.Contains("<h1>Home page</h1>", await client.GetStringAsync("/"));
-        // The Delivery API index is first built a minute after boot.
+        // The Delivery API indexes a minute after boot.
         var delivered = "";
         for (var i = 0; i < 600 && !delivered.Contains("Home page"); i++, await Task.Delay(200))
             delivered = await client.GetStringAsync("/umbraco/delivery/api/v2/content");
@@ -95,6 +95,9 @@ public class SiteTests(Site site) : IClassFixture<Site>
         return (await answer.Content.ReadAsStringAsync(), read);
     }
 
+    [Fact]
+    public async Task EmailSenderIsNoAction() => Assert.Empty((await Post("EmailSender?title=t&emailBody=b")).Item2);
+
     [Theory]
     [InlineData("RequestAQuote", "3", "Request A Quote", "<p>Service: s</p><p>Quantity: 3</p>")]
     [InlineData("RequestAQuote", "0", "Request A Quote", "<p>Service: s</p><p>Loads: l x</p>")]
@@ -109,13 +112,13 @@ public class SiteTests(Site site) : IClassFixture<Site>
     }
 
     [Fact]
-    public async Task RefusedLoginAnswersTheSmtpException()
+    public async Task RefusedLoginAnswersEmailNotSent()
     {
         var password = site.Config["MailSettings:Password"];
         site.Config["MailSettings:Password"] = "wrong";
         var (answer, mails) = await Post("CallMe");
         site.Config["MailSettings:Password"] = password;
-        Assert.Contains("System.Net.Mail.SmtpException", answer);
+        Assert.Contains("Email not sent", answer);
         Assert.Empty(mails);
     }
 }
